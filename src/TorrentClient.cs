@@ -54,9 +54,14 @@ public class TorrentClient
             await OutputLog("Started downloading torrent");
 
             // Reaching Seeding means every piece is present and verified; the loop reports
-            // progress every two seconds until then.
+            // progress every two seconds until then, and fails if the torrent stops or errs.
             while (manager.State != TorrentState.Seeding)
             {
+                if (manager.State is TorrentState.Error or TorrentState.Stopped)
+                {
+                    throw new Exception($"Torrent {manager.State}");
+                }
+
                 await OnStatusChanged(ETorrentStatus.Downloading, manager.Progress);
                 await Task.Delay(2000);
             }
@@ -109,9 +114,9 @@ public class TorrentClient
 
             await manager.StartAsync();
 
-            // Seeding continues only while the state stays Seeding; any other state ends the
-            // method.
-            while (manager.State == TorrentState.Seeding)
+            // Seeding continues while the state is Seeding or still starting up; any other state
+            // ends the method.
+            while (manager.State is TorrentState.Seeding or TorrentState.Starting or TorrentState.Hashing or TorrentState.Metadata)
             {
                 await Task.Delay(5000);
             }

@@ -69,6 +69,15 @@ public class TorrentClientTests(Swarm swarm) : IClassFixture<Swarm>
     {
         Assert.Equal("error@Start error\nlogs@close\n", Run());
         Assert.Contains("error@Failure parse torrent: /no.torrent", Run(Path.Combine(swarm.Root, "new"), "/no.torrent"));
+        var blocked = Directory.CreateDirectory(Path.Combine(swarm.Root, "blocked")).FullName;
+        File.WriteAllText(Path.Combine(blocked, "share"), "");
+        Assert.Contains("error@Download client async: System.Exception: Torrent Error", Run(blocked, swarm.Torrent));
+    }
+
+    [Fact]
+    public void SeedGoesOnWhileTheMagnetLinkStartsUp()
+    {
+        Assert.False(new TorrentClient().SeedClientAsync(swarm.Root, swarm.Magnet).Wait(5000));
     }
 
     [Fact]

@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 public enum TorrentState
 {
     Stopped,
+    Starting,
     Hashing,
     Metadata,
     Downloading,
