@@ -13,11 +13,11 @@ internal class Program
         {
             // args[0] is the target folder and args[1] the torrent file or magnet link; a missing
             // argument throws and is reported as a start error.
-            var allTask = Task.Run(() => _torrentClient.DownloadClientAsync(args[0], args[1]));
-            allTask.Wait();
-            if (allTask.IsFaulted)
+            var downloadTask = Task.Run(() => _torrentClient.DownloadClientAsync(args[0], args[1]));
+            downloadTask.Wait();
+            if (downloadTask.IsFaulted)
             {
-                throw allTask.Exception!;
+                throw downloadTask.Exception!;
             }
         }
         catch (Exception ex)
